@@ -1,0 +1,12 @@
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Net.WebSockets;
+using System.Text.Json;
+using Lanveto.Core.Configuration;
+
+namespace Lanveto.Core.Realtime;
+
+/// <summary>
+/// Equality compares Payload by reference, so its contents are ignored.
+/// </summary>
+public readonly record struct RealtimeMessage(WebSocketMessageType Type, byte[] Payload);

@@ -1,0 +1,38 @@
+using System.IO.Compression;
+using System.Buffers;
+using System.Buffers.Binary;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Interop;
+using Lanveto.Core.Configuration;
+using Lanveto.Core.Interaction;
+
+namespace Lanveto.Core.Realtime;
+
+/// <summary>
+/// Equality compares ImageBytes by reference, so tiles with equal pixels in separate arrays differ.
+/// </summary>
+public sealed record TileUpdate(int X, int Y, int Width, int Height, byte[] ImageBytes, int Format = 0);
+
+public sealed record DeltaScreenFrame(int Width, int Height, bool IsFull, IReadOnlyList<TileUpdate> Tiles);
+
+public sealed record H264VideoPacket(
+    int Width,
+    int Height,
+    byte[] Payload,
+    long Sequence = 0,
+    long CapturedAtTick = 0,
+    bool IsKeyFrame = false);
+
+/// <summary>
+/// Mirrors H264VideoPacket but keeps only PayloadLength, not the payload bytes.
+/// </summary>
+public readonly record struct H264VideoPacketHeader(
+    int Width,
+    int Height,
+    long Sequence,
+    long CapturedAtTick,
+    bool IsKeyFrame,
+    int PayloadLength);
