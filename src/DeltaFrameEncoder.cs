@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Drawing.Imaging;
+using Lanveto.Core.Realtime;
 
 namespace RenriLia;
 

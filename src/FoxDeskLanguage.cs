@@ -41,6 +41,7 @@ public static class FoxDeskLanguage
         ["Tray.CheckingUpdate"] = ("Update prüft...", "Checking update..."),
         ["Tray.UpToDate"] = ("FoxDesk ist aktuell", "FoxDesk is up to date"),
         ["Tray.Autostart"] = ("Mit Windows starten", "Start with Windows"),
+        ["Crash.ReportPrompt"] = ("Jetzt einen Support-Bericht erstellen?", "Create a support report now?"),
         ["Viewer.Title"] = ("FoxDesk Verbindung", "FoxDesk Connection"),
         ["Viewer.Fullscreen"] = ("Vollbild", "Fullscreen"),
         ["Viewer.Window"] = ("Fenster", "Window"),

@@ -85,7 +85,7 @@ internal static class FoxDeskTaskbarIcon
         return BitmapFrame.Create(resource.Stream);
     }
 
-    private static Drawing.Icon LoadDrawingIcon(int width, int height)
+    internal static Drawing.Icon LoadDrawingIcon(int width, int height)
     {
         var resource = Application.GetResourceStream(new Uri("pack://application:,,,/Assets/foxdesk-tray.ico", UriKind.Absolute));
         if (resource is null)

@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Drawing.Imaging;
+using Lanveto.Core.Realtime;
 
 namespace RenriLia;
 
@@ -97,7 +98,6 @@ public sealed class H264LiveStreamEncoder
                     KeyFrameInterval,
                     BitrateFor(source.Width, source.Height),
                     requireHardware: false,
-                    allowSoftwareEncoder: false,
                     preferHardware: preferHardware);
                 _width = source.Width;
                 _height = source.Height;

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net.WebSockets;
 using System.Text;
+using Lanveto.Core.Realtime;
 
 namespace RenriLia;
 

@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Text.Json;
-using Lanveto.Core.Configuration;
 
 namespace Lanveto.Core.Realtime;
 

@@ -6,8 +6,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Interop;
-using Lanveto.Core.Configuration;
-using Lanveto.Core.Interaction;
 
 namespace Lanveto.Core.Realtime;
 
@@ -15,6 +13,11 @@ namespace Lanveto.Core.Realtime;
 /// Equality compares ImageBytes by reference, so tiles with equal pixels in separate arrays differ.
 /// </summary>
 public sealed record TileUpdate(int X, int Y, int Width, int Height, byte[] ImageBytes, int Format = 0);
+
+/// <summary>
+/// A whole frame as one encoded image (JPEG or PNG) with its size in pixels.
+/// </summary>
+public sealed record ScreenFrame(byte[] ImageBytes, int Width, int Height);
 
 public sealed record DeltaScreenFrame(int Width, int Height, bool IsFull, IReadOnlyList<TileUpdate> Tiles);
 

@@ -1,0 +1,10 @@
+namespace RenriLia;
+
+/// <summary>
+/// The interface languages; German comes first as the default.
+/// </summary>
+public enum FoxDeskLanguageCode
+{
+    De,
+    En
+}

@@ -1,0 +1,11 @@
+// Stand-in for the SharpDX.MediaFoundation package (Windows Media Foundation), which is not served
+// here: only the members that FoxDesk calls, written from those calls.
+
+namespace SharpDX.MediaFoundation;
+
+/// <summary>
+/// A stream format, described by its attributes.
+/// </summary>
+public class MediaType : MediaAttributes
+{
+}
