@@ -186,20 +186,7 @@ public sealed class H264MediaFoundationEncoder : IDisposable
 
     private static H264TransformSelection? TryCreateTransformFromClassId(TransformEnumFlag flags, bool hardwareAccelerated, string defaultName)
     {
-        var inputType = new TRegisterTypeInformation
-        {
-            GuidMajorType = MediaTypeGuids.Video,
-            GuidSubtype = VideoFormatGuids.NV12
-        };
-        var outputType = new TRegisterTypeInformation
-        {
-            GuidMajorType = MediaTypeGuids.Video,
-            GuidSubtype = VideoFormatGuids.H264
-        };
-
-        // Only the first 16 enumerated encoders are considered. Any further matches are ignored.
-        var ids = new Guid[16];
-        MediaFactory.TEnum(TransformCategoryGuids.VideoEncoder, (int)flags, inputType, outputType, null, ids, out var count);
+        var ids = EnumerateH264Encoders(flags, out var count);
         for (var i = 0; i < count && i < ids.Length; i++)
         {
             if (ids[i] == Guid.Empty) continue;
@@ -218,6 +205,29 @@ public sealed class H264MediaFoundationEncoder : IDisposable
         }
 
         return null;
+    }
+
+    /// <summary>
+    /// Class IDs of the NV12-to-H.264 encoder transforms that flags select; count may be larger
+    /// than the array.
+    /// </summary>
+    internal static Guid[] EnumerateH264Encoders(TransformEnumFlag flags, out int count)
+    {
+        var inputType = new TRegisterTypeInformation
+        {
+            GuidMajorType = MediaTypeGuids.Video,
+            GuidSubtype = VideoFormatGuids.NV12
+        };
+        var outputType = new TRegisterTypeInformation
+        {
+            GuidMajorType = MediaTypeGuids.Video,
+            GuidSubtype = VideoFormatGuids.H264
+        };
+
+        // Only the first 16 enumerated encoders are considered. Any further matches are ignored.
+        var ids = new Guid[16];
+        MediaFactory.TEnum(TransformCategoryGuids.VideoEncoder, (int)flags, inputType, outputType, null, ids, out count);
+        return ids;
     }
 
     private static string GetActivationName(Activate activation, string fallback)

@@ -96,18 +96,7 @@ public static class MediaFoundationVideo
     private static int CountH264Encoders(TransformEnumFlag flags)
     {
         EnsureStarted();
-        var inputType = new TRegisterTypeInformation
-        {
-            GuidMajorType = MediaTypeGuids.Video,
-            GuidSubtype = VideoFormatGuids.NV12
-        };
-        var outputType = new TRegisterTypeInformation
-        {
-            GuidMajorType = MediaTypeGuids.Video,
-            GuidSubtype = VideoFormatGuids.H264
-        };
-        var ids = new Guid[16];
-        MediaFactory.TEnum(TransformCategoryGuids.VideoEncoder, (int)flags, inputType, outputType, null, ids, out var count);
+        H264MediaFoundationEncoder.EnumerateH264Encoders(flags, out var count);
         return count;
     }
 

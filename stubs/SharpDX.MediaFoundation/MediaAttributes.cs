@@ -41,5 +41,6 @@ public class MediaAttributes : IDisposable
 
     public virtual void Dispose()
     {
+        _values.Clear();
     }
 }

@@ -45,5 +45,6 @@ public class Sample : MediaAttributes
         }
 
         _buffers.Clear();
+        base.Dispose();
     }
 }
