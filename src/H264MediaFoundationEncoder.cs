@@ -326,8 +326,10 @@ public sealed class H264MediaFoundationEncoder : IDisposable
             return Array.Empty<byte>();
         }
 
-        // This sample is disposed whichever side allocated it.
+        // This sample is disposed whichever side allocated it. A buffer allocated here is released
+        // too; the sample holds its own reference to it.
         using var sample = output[0].PSample;
+        ownedBuffer?.Dispose();
         using var buffer = sample!.ConvertToContiguousBuffer();
         var ptr = buffer.Lock(out _, out var length);
         try

@@ -11,6 +11,7 @@ namespace SharpDX.MediaFoundation;
 /// </summary>
 public class MediaBuffer : IDisposable
 {
+    private static int _unreleased;
     private readonly byte[] _memory;
     private int _references = 1;
     private int _currentLength;
@@ -20,7 +21,14 @@ public class MediaBuffer : IDisposable
     {
         // Pinned, so the pointer that Lock hands out stays valid.
         _memory = GC.AllocateArray<byte>(maxLength, pinned: true);
+        Interlocked.Increment(ref _unreleased);
     }
+
+    /// <summary>
+    /// How many buffers some holder has not yet released: where Windows would leak native memory,
+    /// a test sees this number grow.
+    /// </summary>
+    internal static int Unreleased => Volatile.Read(ref _unreleased);
 
     public int CurrentLength
     {
@@ -54,9 +62,9 @@ public class MediaBuffer : IDisposable
 
     public void Dispose()
     {
-        if (_references > 0)
+        if (_references > 0 && --_references == 0)
         {
-            _references--;
+            Interlocked.Decrement(ref _unreleased);
         }
     }
 

@@ -1,4 +1,5 @@
 using System.Drawing;
+using SharpDX.MediaFoundation;
 using Xunit;
 
 namespace RenriLia.Tests;
@@ -33,6 +34,22 @@ public sealed class H264EncodingTests
         Assert.True(RealtimeTransport.TryUnpackH264Frame(RealtimeTransport.PackFrame(first), out var unpacked));
         Assert.Equal((first.Width, first.Height, first.Sequence, first.IsKeyFrame), (unpacked.Width, unpacked.Height, unpacked.Sequence, unpacked.IsKeyFrame));
         Assert.Equal(first.Payload, unpacked.Payload);
+    }
+
+    [Fact]
+    public void EncodingReleasesTheOutputBuffersItAllocates()
+    {
+        var encoder = new H264LiveStreamEncoder();
+        using var white = TestBitmaps.Filled(64, 64, Color.White);
+        Assert.NotNull(encoder.Encode(white));
+        var unreleased = MediaBuffer.Unreleased;
+
+        for (var frame = 0; frame < 3; frame++)
+        {
+            Assert.NotNull(encoder.Encode(white));
+        }
+
+        Assert.Equal(unreleased, MediaBuffer.Unreleased);
     }
 
     [Fact]
