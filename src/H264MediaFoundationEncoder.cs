@@ -224,9 +224,18 @@ public sealed class H264MediaFoundationEncoder : IDisposable
             GuidSubtype = VideoFormatGuids.H264
         };
 
-        // Only the first 16 enumerated encoders are considered. Any further matches are ignored.
+        // The extended enumeration, because it honours flags: the older one's flags argument is
+        // reserved, so a hardware search there would list software encoders. Only the first 16
+        // enumerated encoders are considered. Any further matches are ignored.
         var ids = new Guid[16];
-        MediaFactory.TEnum(TransformCategoryGuids.VideoEncoder, (int)flags, inputType, outputType, null, ids, out count);
+        var activates = MediaFactory.TEnumEx(TransformCategoryGuids.VideoEncoder, flags, inputType, outputType);
+        count = activates.Length;
+        for (var i = 0; i < activates.Length; i++)
+        {
+            if (i < ids.Length) ids[i] = activates[i].Get(TransformAttributeKeys.MftTransformClsidAttribute);
+            activates[i].Dispose();
+        }
+
         return ids;
     }
 

@@ -4,9 +4,13 @@
 namespace SharpDX.MediaFoundation;
 
 /// <summary>
-/// An activation object for a transform. The stand-in enumerates class IDs only, so none is ever
-/// handed out.
+/// An activation object for a transform, as the extended enumeration hands it out: its attributes
+/// name the transform's class ID.
 /// </summary>
-public class Activate
+public class Activate : MediaAttributes
 {
+    internal Activate(Guid classId)
+    {
+        Set(TransformAttributeKeys.MftTransformClsidAttribute, classId);
+    }
 }

@@ -20,7 +20,7 @@ public class MediaAttributes : IDisposable
         Set(key.Guid, value);
     }
 
-    internal T Get<T>(MediaAttributeKey<T> key)
+    public T Get<T>(MediaAttributeKey<T> key)
     {
         return TryGet(key, out var value)
             ? value

@@ -14,33 +14,24 @@ public static class MediaFactory
     private const TransformEnumFlag KindFlags = TransformEnumFlag.SyncMft | TransformEnumFlag.AsyncMft | TransformEnumFlag.HardwareMft;
 
     /// <summary>
-    /// Writes the matching class IDs into classIds as far as it reaches and gives the number of
-    /// matches in count. Without a kind flag only synchronous transforms are listed, as on
-    /// Windows; attributes are not filtered on.
+    /// The extended enumeration: one activation object for each matching transform, holding its
+    /// class ID. Without a kind flag only synchronous transforms are listed, as on Windows; a
+    /// missing type matches every type.
     /// </summary>
-    public static void TEnum(Guid category, int flags, TRegisterTypeInformation inputType, TRegisterTypeInformation outputType, MediaAttributes? attributes, Guid[] classIds, out int count)
+    public static Activate[] TEnumEx(Guid category, TransformEnumFlag flags, TRegisterTypeInformation? inputType, TRegisterTypeInformation? outputType)
     {
         MediaManager.CheckStarted();
-        var kinds = (TransformEnumFlag)flags & KindFlags;
+        var kinds = flags & KindFlags;
         if (kinds == 0)
         {
             kinds = TransformEnumFlag.SyncMft;
         }
 
-        count = 0;
         var matches = category == TransformCategoryGuids.VideoEncoder
             && (kinds & TransformEnumFlag.SyncMft) != 0
-            && inputType.GuidMajorType == MediaTypeGuids.Video && inputType.GuidSubtype == VideoFormatGuids.NV12
-            && outputType.GuidMajorType == MediaTypeGuids.Video && outputType.GuidSubtype == VideoFormatGuids.H264;
-        if (matches)
-        {
-            if (classIds.Length > 0)
-            {
-                classIds[0] = SoftwareH264EncoderClassId;
-            }
-
-            count = 1;
-        }
+            && Matches(inputType, VideoFormatGuids.NV12)
+            && Matches(outputType, VideoFormatGuids.H264);
+        return matches ? [new Activate(SoftwareH264EncoderClassId)] : [];
     }
 
     public static MediaBuffer CreateMemoryBuffer(int maxLength)
@@ -53,5 +44,10 @@ public static class MediaFactory
     {
         MediaManager.CheckStarted();
         return new Sample();
+    }
+
+    private static bool Matches(TRegisterTypeInformation? type, Guid videoSubtype)
+    {
+        return type is not { } wanted || (wanted.GuidMajorType == MediaTypeGuids.Video && wanted.GuidSubtype == videoSubtype);
     }
 }
