@@ -151,7 +151,7 @@ public sealed class H264MediaFoundationEncoder : IDisposable
             if (activation is not null) return activation;
 
             var hardware = TryCreateTransformFromClassId(
-                TransformEnumFlag.HardwareMft | TransformEnumFlag.Sortandfilter,
+                TransformEnumFlag.Hardware | TransformEnumFlag.SortAndFilter,
                 hardwareAccelerated: true,
                 "Windows H.264 Hardware Encoder");
             if (hardware is not null) return hardware;
@@ -171,7 +171,7 @@ public sealed class H264MediaFoundationEncoder : IDisposable
         }
 
         var software = TryCreateTransformFromClassId(
-            TransformEnumFlag.SyncMft | TransformEnumFlag.AsyncMft | TransformEnumFlag.LocalmFT | TransformEnumFlag.Sortandfilter,
+            TransformEnumFlag.Syncmft | TransformEnumFlag.Asyncmft | TransformEnumFlag.Localmft | TransformEnumFlag.SortAndFilter,
             hardwareAccelerated: false,
             "Windows H.264 Software Encoder");
         if (software is not null) return software;
@@ -228,7 +228,7 @@ public sealed class H264MediaFoundationEncoder : IDisposable
         // reserved, so a hardware search there would list software encoders. Only the first 16
         // enumerated encoders are considered. Any further matches are ignored.
         var ids = new Guid[16];
-        var activates = MediaFactory.TEnumEx(TransformCategoryGuids.VideoEncoder, flags, inputType, outputType);
+        var activates = MediaFactory.FindTransform(TransformCategoryGuids.VideoEncoder, flags, inputType, outputType);
         count = activates.Length;
         for (var i = 0; i < activates.Length; i++)
         {

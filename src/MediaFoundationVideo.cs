@@ -32,7 +32,7 @@ public static class MediaFoundationVideo
     {
         try
         {
-            if (CountH264Encoders(TransformEnumFlag.HardwareMft | TransformEnumFlag.Sortandfilter) > 0)
+            if (CountH264Encoders(TransformEnumFlag.Hardware | TransformEnumFlag.SortAndFilter) > 0)
             {
                 return new MediaFoundationVideoStatus(true, true, HardwareEncoderName, "Hardware-Encoder gefunden.");
             }
@@ -49,7 +49,7 @@ public static class MediaFoundationVideo
     {
         try
         {
-            return CountH264Encoders(TransformEnumFlag.SyncMft | TransformEnumFlag.AsyncMft | TransformEnumFlag.LocalmFT | TransformEnumFlag.Sortandfilter) > 0
+            return CountH264Encoders(TransformEnumFlag.Syncmft | TransformEnumFlag.Asyncmft | TransformEnumFlag.Localmft | TransformEnumFlag.SortAndFilter) > 0
                 ? new MediaFoundationVideoStatus(true, false, SoftwareEncoderName, "Software-Encoder gefunden.")
                 : new MediaFoundationVideoStatus(false, false, "", "Kein H.264 Encoder-MFT gefunden.");
         }

@@ -11,24 +11,24 @@ public static class MediaFactory
 {
     internal static readonly Guid SoftwareH264EncoderClassId = new("6CA50344-051A-4DED-9779-A43305165E35");
 
-    private const TransformEnumFlag KindFlags = TransformEnumFlag.SyncMft | TransformEnumFlag.AsyncMft | TransformEnumFlag.HardwareMft;
+    private const TransformEnumFlag KindFlags = TransformEnumFlag.Syncmft | TransformEnumFlag.Asyncmft | TransformEnumFlag.Hardware;
 
     /// <summary>
     /// The extended enumeration: one activation object for each matching transform, holding its
     /// class ID. Without a kind flag only synchronous transforms are listed, as on Windows; a
     /// missing type matches every type.
     /// </summary>
-    public static Activate[] TEnumEx(Guid category, TransformEnumFlag flags, TRegisterTypeInformation? inputType, TRegisterTypeInformation? outputType)
+    public static Activate[] FindTransform(Guid category, TransformEnumFlag flags, TRegisterTypeInformation? inputType, TRegisterTypeInformation? outputType)
     {
         MediaManager.CheckStarted();
         var kinds = flags & KindFlags;
         if (kinds == 0)
         {
-            kinds = TransformEnumFlag.SyncMft;
+            kinds = TransformEnumFlag.Syncmft;
         }
 
         var matches = category == TransformCategoryGuids.VideoEncoder
-            && (kinds & TransformEnumFlag.SyncMft) != 0
+            && (kinds & TransformEnumFlag.Syncmft) != 0
             && Matches(inputType, VideoFormatGuids.NV12)
             && Matches(outputType, VideoFormatGuids.H264);
         return matches ? [new Activate(SoftwareH264EncoderClassId)] : [];

@@ -9,9 +9,9 @@ namespace SharpDX.MediaFoundation;
 [Flags]
 public enum TransformEnumFlag
 {
-    SyncMft = 0x01,
-    AsyncMft = 0x02,
-    HardwareMft = 0x04,
-    LocalmFT = 0x10,
-    Sortandfilter = 0x40
+    Syncmft = 0x01,
+    Asyncmft = 0x02,
+    Hardware = 0x04,
+    Localmft = 0x10,
+    SortAndFilter = 0x40
 }
