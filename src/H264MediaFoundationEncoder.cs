@@ -308,7 +308,7 @@ public sealed class H264MediaFoundationEncoder : IDisposable
     private byte[] TryReadOutput(bool allowRenegotiate = true)
     {
         _transform.GetOutputStreamInfo(0, out var outputInfo);
-        Sample? input = null;
+        Sample? ownedSample = null;
         MediaBuffer? ownedBuffer = null;
         // When this flag is clear, the caller must supply the output sample. When it is set, the
         // transform allocates the sample itself and input stays null.
@@ -317,20 +317,20 @@ public sealed class H264MediaFoundationEncoder : IDisposable
             // The buffer size is at least width*height, in case the transform reports a CbSize of
             // zero or one that is too small.
             ownedBuffer = MediaFactory.CreateMemoryBuffer(Math.Max(outputInfo.CbSize, _width * _height));
-            input = MediaFactory.CreateSample();
-            input.AddBuffer(ownedBuffer);
+            ownedSample = MediaFactory.CreateSample();
+            ownedSample.AddBuffer(ownedBuffer);
         }
 
         var output = new[]
         {
-            new TOutputDataBuffer { DwStreamID = 0, PSample = input, DwStatus = 0, PEvents = null }
+            new TOutputDataBuffer { DwStreamID = 0, PSample = ownedSample, DwStatus = 0, PEvents = null }
         };
 
         // False means the transform produced nothing yet. Any caller-owned sample and buffer are
         // released before returning.
         if (!_transform.ProcessOutput(TransformProcessOutputFlags.None, output, out _))
         {
-            input?.Dispose();
+            ownedSample?.Dispose();
             ownedBuffer?.Dispose();
             return Array.Empty<byte>();
         }

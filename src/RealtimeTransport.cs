@@ -74,17 +74,17 @@ public static class RealtimeTransport
         header = default;
         // FXH3 packets hold magic, width, height and length (16 bytes) before the payload; FXH4
         // adds sequence, tick and key flag for 36 bytes.
-        var v1 = packet.Length >= 20 && packet.AsSpan(0, 4).SequenceEqual(H264Magic);
-        var v2 = packet.Length >= 40 && packet.AsSpan(0, 4).SequenceEqual(H264MagicV4);
-        if (!v1 && !v2) return false;
+        var v3 = packet.Length >= 20 && packet.AsSpan(0, 4).SequenceEqual(H264Magic);
+        var v4 = packet.Length >= 40 && packet.AsSpan(0, 4).SequenceEqual(H264MagicV4);
+        if (!v3 && !v4) return false;
         using var stream = new MemoryStream(packet, writable: false);
         using var reader = new BinaryReader(stream, Encoding.UTF8);
         reader.ReadBytes(4);
         var width = reader.ReadInt32();
         var height = reader.ReadInt32();
-        var sequence = v2 ? reader.ReadInt64() : 0L;
-        var capturedAtTick = v2 ? reader.ReadInt64() : 0L;
-        var keyFrame = v2 && reader.ReadInt32() == 1;
+        var sequence = v4 ? reader.ReadInt64() : 0L;
+        var capturedAtTick = v4 ? reader.ReadInt64() : 0L;
+        var keyFrame = v4 && reader.ReadInt32() == 1;
         var length = reader.ReadInt32();
         // Rejects packets whose declared payload runs past the end of the buffer.
         if (width <= 0 || height <= 0 || length <= 0 || stream.Position + length > stream.Length) return false;
@@ -96,13 +96,13 @@ public static class RealtimeTransport
     {
         frame = new H264VideoPacket(1, 1, [], 0L, 0L, false);
         if (!TryReadH264Header(packet, out var header)) return false;
-        var v2 = packet.AsSpan(0, 4).SequenceEqual(H264MagicV4);
+        var v4 = packet.AsSpan(0, 4).SequenceEqual(H264MagicV4);
         using var stream = new MemoryStream(packet, writable: false);
         using var reader = new BinaryReader(stream, Encoding.UTF8);
         reader.ReadBytes(4);
         reader.ReadInt32(); reader.ReadInt32();
         // Skips the FXH4 fields already parsed into the header so the reader is at the payload.
-        if (v2) { reader.ReadInt64(); reader.ReadInt64(); reader.ReadInt32(); }
+        if (v4) { reader.ReadInt64(); reader.ReadInt64(); reader.ReadInt32(); }
         reader.ReadInt32();
         frame = new H264VideoPacket(header.Width, header.Height, reader.ReadBytes(header.PayloadLength), header.Sequence, header.CapturedAtTick, header.IsKeyFrame);
         return true;
@@ -113,9 +113,9 @@ public static class RealtimeTransport
         frame = new DeltaScreenFrame(1, 1, true, Array.Empty<TileUpdate>());
         if (packet.Length < 24) return false;
 
-        var v1 = packet.AsSpan(0, 4).SequenceEqual(DeltaMagic);
+        var v2 = packet.AsSpan(0, 4).SequenceEqual(DeltaMagic);
         var v3 = packet.AsSpan(0, 4).SequenceEqual(DeltaMagicV3);
-        if (!v1 && !v3) return false;
+        if (!v2 && !v3) return false;
         using var stream = new MemoryStream(packet, writable: false);
         using var reader = new BinaryReader(stream);
         reader.ReadBytes(4);
